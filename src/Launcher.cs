@@ -70,7 +70,7 @@ public class Launcher
         return set;
     }
 
-    static object Shell() { var t = Type.GetTypeFromProgID("WScript.Shell"); if (t == null) return null; return Activator.CreateInstance(t); }
+    static object Shell() { try { return Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell"); } catch { return null; } }
     /// <summary>
     /// Returns null when the COM call fails, so callers treat an unreadable shortcut like one with
     /// no target.
@@ -114,8 +114,8 @@ public class Launcher
     // 入口：清理桌面多余快捷方式（目标为空、指向 bin 目录或指向主程序目录下其它文件，且名称含「游龙」/「传奇」或目标在主程序目录下）
     static void CleanStale()
     {
-        string gDirL2 = gDir.TrimEnd('\\').ToLowerInvariant() + "\\";
-        string binDir = (gDir + "\\bin").ToLowerInvariant() + "\\";
+        string gDirL2 = gDir.TrimEnd(Path.DirectorySeparatorChar).ToLowerInvariant() + Path.DirectorySeparatorChar;
+        string binDir = Path.Combine(gDir, "bin").ToLowerInvariant() + Path.DirectorySeparatorChar;
         object sh = Shell(); if (sh == null) return;
         foreach (var d in Desks)
         {
