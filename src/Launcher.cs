@@ -114,7 +114,7 @@ public class Launcher
     // 入口：清理桌面多余快捷方式（目标为空、指向 bin 目录或指向主程序目录下其它文件，且名称含「游龙」/「传奇」或目标在主程序目录下）
     static void CleanStale()
     {
-        string gDirL2 = gDir.TrimEnd(Path.DirectorySeparatorChar).ToLowerInvariant() + Path.DirectorySeparatorChar;
+        string gDirLow = gDir.TrimEnd(Path.DirectorySeparatorChar).ToLowerInvariant() + Path.DirectorySeparatorChar;
         string binDir = Path.Combine(gDir, "bin").ToLowerInvariant() + Path.DirectorySeparatorChar;
         object sh = Shell(); if (sh == null) return;
         foreach (var d in Desks)
@@ -132,13 +132,13 @@ public class Launcher
                         // contains 游龙 or 传奇 or its target lies under gDir. An empty target also
                         // counts as not stale.
                         bool stale = low.Length > 0 && !low.StartsWith(binDir) &&
-                            (!low.StartsWith(gDirL2) || low.Equals(gMainExe.ToLowerInvariant()));
+                            (!low.StartsWith(gDirLow) || low.Equals(gMainExe.ToLowerInvariant()));
                         if (!stale)
                         {
                             string nm = Path.GetFileNameWithoutExtension(f);
                             // Non-stale shortcuts that match neither name fragment and point
                             // outside gDir, such as ones with empty targets, survive.
-                            if (nm.IndexOf("游龙") < 0 && nm.IndexOf("传奇") < 0 && !low.StartsWith(gDirL2)) continue;
+                            if (nm.IndexOf("游龙") < 0 && nm.IndexOf("传奇") < 0 && !low.StartsWith(gDirLow)) continue;
                             try { File.SetAttributes(f, FileAttributes.Normal); } catch {}
                             File.Delete(f);
                         }
