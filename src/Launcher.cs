@@ -176,7 +176,7 @@ public class Launcher
         gMainExe = Application.ExecutablePath;
         gIcon = Path.Combine(gDir, "mir.ico");
         Desks = CollectDeskDirs();
-        Process mc = null;
+        Process lsrvProc = null;
         try
         {
             // ── 环境准备 先行：先唯一化快捷方式 ──
@@ -203,9 +203,9 @@ public class Launcher
                     {
                         var lsi = new ProcessStartInfo(lsrvExe);
                         lsi.WorkingDirectory = lsrvDir; lsi.WindowStyle = ProcessWindowStyle.Hidden; lsi.CreateNoWindow = true;
-                        // mc stays null when an instance was already running, so only a service
-                        // started here is killed through mc on exit.
-                        mc = Process.Start(lsi);
+                        // lsrvProc stays null when an instance was already running, so only a service
+                        // started here is killed through lsrvProc on exit.
+                        lsrvProc = Process.Start(lsi);
                         Thread.Sleep(2000);
                     }
                 }
@@ -219,7 +219,7 @@ public class Launcher
         finally { for (int i=0;i<20;i++) { try{NormalizeNew();}catch{} try{Thread.Sleep(500);}catch{} }
             // Runs after 20 sweeps of 500 ms each, about ten seconds. It then also kills every
             // instance whose path contains _lsrv, including ones not started here.
-            try { if (mc != null && !mc.HasExited) mc.Kill();
+            try { if (lsrvProc != null && !lsrvProc.HasExited) lsrvProc.Kill();
                   // 只结束路径含 _lsrv 目录的「登录器远程配置服务器.exe」，其它位置的副本不动
                   foreach (var lp in Process.GetProcessesByName("登录器远程配置服务器"))
                   { try { if (lp.MainModule.FileName.IndexOf("_lsrv", StringComparison.OrdinalIgnoreCase)>=0) lp.Kill(); } catch {} } } catch {}
