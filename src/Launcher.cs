@@ -97,8 +97,7 @@ public class Launcher
             if (File.Exists(path)) tgt = ReadTarget(sh, path);
             // A shortcut whose target already equals this executable, ignoring case, is left
             // untouched, including its icon and working directory.
-            bool ok = tgt != null && tgt.Trim().Equals(gMainExe, StringComparison.OrdinalIgnoreCase);
-            if (ok) return;
+            if (tgt != null && tgt.Trim().Equals(gMainExe, StringComparison.OrdinalIgnoreCase)) return;
             if (File.Exists(path)) { try { File.SetAttributes(path, FileAttributes.Normal); File.Delete(path); } catch {} }
             var sc = sh.GetType().InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, sh, new object[]{path});
             sh.GetType().InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty, null, sc, new object[]{gMainExe});
@@ -152,8 +151,7 @@ public class Launcher
     // 出口：把本次运行期间（snapshot 后）新产生的 .lnk 全部删除，再确保主程序快捷方式
     static void NormalizeNew()
     {
-        var post = ListLnk();
-        foreach (var f in post)
+        foreach (var f in ListLnk())
         {
             if (gSnapshot.Contains(f)) continue;
             string name = Path.GetFileName(f);
