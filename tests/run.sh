@@ -14,33 +14,33 @@ loader() { pgrep -f "$G/bin/loader.exe" > /dev/null; }
 await_loader() { for i in $(seq 150); do loader && return; sleep 0.1; done; }
 servers() { pgrep -f "$1/$S.exe"; }  # pids of the servers run from folder $1
 
-game j1; lnk 游龙旧.lnk ""; lnk 传奇旧.lnk ""; lnk a.lnk "$G/bin/loader.exe"; lnk b.lnk "$G/readme.txt"
+game stale; lnk 游龙旧.lnk ""; lnk 传奇旧.lnk ""; lnk a.lnk "$G/bin/loader.exe"; lnk b.lnk "$G/readme.txt"
 lnk c.lnk /usr/bin/other; lnk d.lnk "$G/Launcher.exe"; lnk e.lnk ""; start; wait $L
-ok J1-clean-stale '! ls "$D"/{游龙旧,传奇旧,a,b}.lnk 2> /dev/null | grep -q . && [ -e "$D/c.lnk" ] && [ -e "$D/d.lnk" ] && [ -e "$D/e.lnk" ]'
+ok clean-stale '! ls "$D"/{游龙旧,传奇旧,a,b}.lnk 2> /dev/null | grep -q . && [ -e "$D/c.lnk" ] && [ -e "$D/d.lnk" ] && [ -e "$D/e.lnk" ]'
 
-game j2; lnk 游龙传奇.lnk /wrong x y z; start; wait $L
-ok J2-rewritten '[ "$(cat "$D/游龙传奇.lnk")" = "$(printf "%s\n" "$G/Launcher.exe" "$G" "$G/mir.ico,0" 游龙传奇)" ]'
-game j2b; lnk 游龙传奇.lnk "$G/Launcher.exe" x y z; cp "$D/游龙传奇.lnk" "$T/kept"; start; wait $L
-ok J2-kept 'cmp -s "$D/游龙传奇.lnk" "$T/kept"'
+game wrong; lnk 游龙传奇.lnk /wrong x y z; start; wait $L
+ok shortcut-rewritten '[ "$(cat "$D/游龙传奇.lnk")" = "$(printf "%s\n" "$G/Launcher.exe" "$G" "$G/mir.ico,0" 游龙传奇)" ]'
+game right; lnk 游龙传奇.lnk "$G/Launcher.exe" x y z; cp "$D/游龙传奇.lnk" "$T/kept"; start; wait $L
+ok shortcut-kept 'cmp -s "$D/游龙传奇.lnk" "$T/kept"'
 
-game j3 full; start; await_loader
-ok J3-started '[ $(servers "$G/bin/_lsrv" | wc -l) = 1 ]'; wait $L
-game j3b full; "$G/bin/_lsrv/$S.exe" & P=$!; disown; sleep 1; start; await_loader
-ok J3-not-again '[ "$(servers "$G/bin/_lsrv")" = $P ]'; wait $L
+game server full; start; await_loader
+ok server-started '[ $(servers "$G/bin/_lsrv" | wc -l) = 1 ]'; wait $L
+game running full; "$G/bin/_lsrv/$S.exe" & P=$!; disown; sleep 1; start; await_loader
+ok server-not-again '[ "$(servers "$G/bin/_lsrv")" = $P ]'; wait $L
 
-game j4 full; lnk keep.lnk /usr/bin/other; start; await_loader
+game sweep full; lnk keep.lnk /usr/bin/other; start; await_loader
 touch "$D/new.lnk"; rm "$D/游龙传奇.lnk"; sleep 2.5
-ok J4-during-run 'loader && [ ! -e "$D/new.lnk" ] && [ -e "$D/游龙传奇.lnk" ]'
+ok sweep-during-run 'loader && [ ! -e "$D/new.lnk" ] && [ -e "$D/游龙传奇.lnk" ]'
 while loader; do sleep 0.2; done; touch "$D/late.lnk"; wait $L
-ok J4-after-run '[ ! -e "$D/late.lnk" ] && [ -e "$D/keep.lnk" ]'
+ok sweep-after-run '[ ! -e "$D/late.lnk" ] && [ -e "$D/keep.lnk" ]'
 
-game j5 full; mkdir "$T/other"; cp "$G/bin/_lsrv/$S.exe" "$T/other"
+game exit full; mkdir "$T/other"; cp "$G/bin/_lsrv/$S.exe" "$T/other"
 "$T/other/$S.exe" & O=$!; "$G/bin/_lsrv/$S.exe" & disown -a; sleep 1; start; wait $L
-ok J5-exit '[ -z "$(servers "$G/bin/_lsrv")" ] && servers "$T/other" | grep -qx $O'; kill $O
+ok exit-ends-servers '[ -z "$(servers "$G/bin/_lsrv")" ] && servers "$T/other" | grep -qx $O'; kill $O
 
-game j6 full; rm -r "$G/bin/_lsrv"; echo garbage > "$G/bin/loader.exe"; chmod -x "$G/bin/loader.exe"; start
+game fail full; rm -r "$G/bin/_lsrv"; echo garbage > "$G/bin/loader.exe"; chmod -x "$G/bin/loader.exe"; start
 box() { for i in $(seq 100); do xwininfo -root -tree | grep -q '"启动失败"' && return; sleep 0.2; done; return 1; }
-ok J6-failure-box box; kill $L
+ok failure-box box; kill $L
 
 echo "$pass passed, $fail failed"
 [ $fail = 0 ]
